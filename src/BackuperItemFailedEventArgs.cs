@@ -1,0 +1,4 @@
+namespace ExchangeBackup
+{
+    public delegate void BackuperItemFailedEventHandler(object sender, BackuperItemFailedEventArgs e);
+}

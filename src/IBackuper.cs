@@ -1,0 +1,13 @@
+namespace ExchangeBackup
+{
+    public enum BackupMode
+    {
+        Append,
+        Overwrite
+    }
+    public interface IBackuper
+    {
+        void Backup(IDirectory backupItem, string storePath, BackupMode mode);
+        event BackuperItemFailedEventHandler BackupItemFailed;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ExchangeBackup
+{
+    public enum ItemContentClass
+    {
+        Appointment, Message, Task, Contact, Note
+    }
+}

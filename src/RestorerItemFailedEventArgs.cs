@@ -1,0 +1,4 @@
+namespace ExchangeBackup
+{
+    public delegate void RestorerItemFailedEventHandler(object sender, RestorerItemFailedEventArgs e);
+}

@@ -1,0 +1,34 @@
+using System;
+
+
+namespace ExchangeBackup
+{
+	/// <summary>
+	/// Provides data for the event raised when backup of an item fails.
+	/// </summary>
+	public class BackuperItemFailedEventArgs : EventArgs 
+	{
+		private string _itemPath;
+		private Exception _ex;
+		
+		public BackuperItemFailedEventArgs(string itemPath, Exception ex)
+		{
+			_itemPath = itemPath;
+			_ex = ex;
+		}
+		public string ItemPath
+		{
+			get
+			{
+				return _itemPath;
+			}
+		}
+		public Exception Exception
+		{
+			get
+			{
+				return _ex;
+			}
+		}
+	}
+}
