@@ -3,7 +3,8 @@ namespace ExchangeBackup
     public enum RestoreMode
     {
         Append,
-        Overwrite
+        Overwrite,
+        OnlyMissed
     }
     public interface IRestorer
     {

@@ -1,7 +1,6 @@
 using System;
 using ADODB;
 using CDO;
-using Metadata;
 using System.Collections;
 using System.IO;
 using System.Security.Cryptography;
@@ -62,7 +61,7 @@ namespace ExchangeBackup
 				{
 					using (System.IO.Stream stream = System.IO.File.Create(di.FullName + Configuration.MetaDataFileName + ".rbexag"))
 					{
-						MetadataSerializer.Serialize(stream, backupItem.Metadata);
+						Metadata.MetadataSerializer.Serialize(stream, backupItem.Metadata);
 					}
 				}
 

@@ -1,5 +1,4 @@
 using System;
-using Metadata;
 using ADODB;
 using CDO;
 using System.Security.Cryptography;
@@ -16,7 +15,7 @@ namespace ExchangeBackup
 
 		#region IRestorer 成员
 		private Session _session;
-		private Metadata.Metadata _metadata;
+		private Metadata _metadata;
 		private string _backupPath;
 		private string _folderPath;
 
@@ -35,7 +34,7 @@ namespace ExchangeBackup
 		}
 
 		#endregion
-		public void Init(string backupPath, Metadata.Metadata metadata, Session session)
+		public void Init(string backupPath, Metadata metadata, Session session)
 		{
 			this._backupPath = backupPath;
 			this._metadata = metadata;
@@ -55,7 +54,7 @@ namespace ExchangeBackup
 			}
 		}
 
-		public void Restore(Metadata.RestoreMode mode)
+		public void Restore(RestoreMode mode)
 		{
 			ADODB.Connection connection = new ConnectionClass();
 			try
@@ -103,7 +102,7 @@ namespace ExchangeBackup
 				Array.Sort(files);
 				foreach (string file in files)
 				{
-					string itemName = file.Substring(file.LastIndexOf("\\") + 1);
+					string itemName = file.Substring(file.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 					itemName = itemName.Substring(0, itemName.Length - 12);
 					if (String.Compare(Configuration.MetaDataFileName, itemName, true) == 0)
 						continue;
@@ -146,7 +145,7 @@ namespace ExchangeBackup
 
 							WebDavProp wDProp=new WebDavProp(uri,new System.Net.NetworkCredential(_session.User,_session.Password,_session.Domain));
 							
-							Metadata.Metadata groupMetaData=RestoreManager.GetMetadataFromZip(System.IO.File.OpenRead(file));
+							Metadata groupMetaData=RestoreManager.GetMetadataFromZip(System.IO.File.OpenRead(file));
 							string members= groupMetaData.GetProperty("http://schemas.microsoft.com/mapi/dlmembers");
 								wDProp.SetResponseXml(uri,"dlmembers",members);
 
@@ -177,7 +176,7 @@ namespace ExchangeBackup
 			}
 		}
 
-		public Metadata.Metadata Metadata
+		public Metadata Metadata
 		{
 			get { return this._metadata; }
 		}

@@ -1,5 +1,4 @@
 using System;
-using Metadata;
 using System.Web.Security;
 using Exception=System.Exception;
 using LDAP = System.DirectoryServices;
@@ -17,7 +16,7 @@ namespace ExchangeBackup
 	{
 		#region IRestorer 成员
 		private Session _session;
-		private Metadata.Metadata _metadata;
+		private Metadata _metadata;
 		private string _BackupPath;
 
 		public MailBoxRestorer()
@@ -26,11 +25,11 @@ namespace ExchangeBackup
 
 		public event RestorerItemFailedEventHandler RestoreItemFailed;
 
-		public void Restore(Metadata.RestoreMode mode)
+		public void Restore(RestoreMode mode)
 		{
 		}
 
-		public void Init(string backupPath, Metadata.Metadata metadata, Session session)
+		public void Init(string backupPath, Metadata metadata, Session session)
 		{
 			this._session = session;
 			this._metadata = metadata;
@@ -127,7 +126,7 @@ namespace ExchangeBackup
 			}
 		}
 		#endregion
-		public Metadata.Metadata Metadata
+		public Metadata Metadata
 		{
 			get { return this._metadata; }
 		}

@@ -60,7 +60,7 @@ namespace ExchangeBackup
 				// Serialize metadata
 				if(!File.Exists(di.FullName + Configuration.MetaDataFileName) || mode == BackupMode.Overwrite)
 				{
-					using(Stream fs2 = File.Create(di.FullName + Configuration.MetaDataFileName + ".rbexag"))
+					using(System.IO.Stream fs2 = File.Create(di.FullName + Configuration.MetaDataFileName + ".rbexag"))
 					{
 						Metadata.MetadataSerializer.Serialize(fs2, backupItem.Metadata);
 					}

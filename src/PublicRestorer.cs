@@ -86,7 +86,7 @@ namespace ExchangeBackup
 
 				foreach(string itemFile in itemFiles)
 				{
-					string itemName = itemFile.Substring(itemFile.LastIndexOf("\\") + 1);
+					string itemName = itemFile.Substring(itemFile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
 					itemName = itemName.Substring(0, itemName.Length - 12);
 					

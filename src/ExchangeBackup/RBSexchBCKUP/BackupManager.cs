@@ -7,7 +7,7 @@ using ADODB;
 using CDO;
 
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 
 namespace ExchangeBackup
@@ -45,7 +45,7 @@ namespace ExchangeBackup
 			try
 			{
 				
-				string itemPath = currentLevelPath + backupItem.Name + "\\";
+				string itemPath = currentLevelPath + backupItem.Name + Path.DirectorySeparatorChar;
 				backupItem.Open();
 				IBackuper backuper = GetBackuper(backupItem.Metadata);
 				backuper.BackupItemFailed += this.itemFailedHandler;
@@ -87,7 +87,7 @@ namespace ExchangeBackup
 				backupItem.Session.SubObjectCount = 1;
 				backupItem.Session.SubObjectDoneCount = 0;
 				backupItem.Session.LongItemCount = 0;
-				string itemPath = currentLevelPath + "\\";
+				string itemPath = currentLevelPath + Path.DirectorySeparatorChar;
 				backupItem.Open();
 				IDirectories dir =backupItem.GetDirectories();
 				System.Collections.IEnumerator subitems = dir.GetEnumerator();
@@ -125,7 +125,7 @@ namespace ExchangeBackup
 				{
 					backupItem.Session.LongItemCount = 0;
 					IDirectory item = subitems.Current as IDirectory;
-					ExBackupRecursiveProc(itemPath + "\\" + item.Name, item, mode, rootPath + "\\" + item.Name, SubPath + "\\" + item.Name);
+					ExBackupRecursiveProc(itemPath + Path.DirectorySeparatorChar + item.Name, item, mode, rootPath + "\\" + item.Name, SubPath + "\\" + item.Name);
 				}
 			}
 			catch (Exception e)

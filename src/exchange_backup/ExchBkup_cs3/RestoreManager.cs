@@ -4,7 +4,7 @@ using System.Collections;
 using System.Text;
 using CDO;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 namespace ExchangeBackup
 {

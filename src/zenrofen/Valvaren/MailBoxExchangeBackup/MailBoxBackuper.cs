@@ -79,7 +79,7 @@ namespace ExchangeBackup
 				
 				if (File.Exists(localStore.FullName + Configuration.MetaDataFileName) == false || mode == BackupMode.Overwrite)
 				{
-					using (Stream stream = File.Create(localStore.FullName + Configuration.MetaDataFileName + ".rbexag"))
+					using (System.IO.Stream stream = File.Create(localStore.FullName + Configuration.MetaDataFileName + ".rbexag"))
 					{
 						Metadata.MetadataSerializer.Serialize(stream, backupItem.Metadata);
 					}
