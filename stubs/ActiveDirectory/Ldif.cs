@@ -123,7 +123,7 @@ namespace System.DirectoryServices
 			}
 			lock (_lock)
 			{
-				File.WriteAllText(FileName, text.ToString(), Encoding.UTF8);
+				File.WriteAllText(FileName, text.ToString(), new UTF8Encoding(false));
 			}
 		}
 

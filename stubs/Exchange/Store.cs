@@ -211,7 +211,7 @@ namespace ExchangeStubs
 					text.Append(property.Key).Append('\t').Append(Encode(property.Value)).Append('\n');
 				}
 			}
-			File.WriteAllText(PropertiesFile(path), text.ToString(), Encoding.UTF8);
+			File.WriteAllText(PropertiesFile(path), text.ToString(), new UTF8Encoding(false));
 		}
 
 		private static string Encode(object value)
