@@ -130,9 +130,9 @@ namespace ExchangeBackup
 							}
 							catch (Exception ex)
 							{
-								if (System.IO.File.Exists(fileName))
+								if (System.IO.File.Exists(fileName + ".rbexag"))
 								{
-									System.IO.File.Delete(fileName);
+									System.IO.File.Delete(fileName + ".rbexag");
 								}
 								BackuperItemFailedEventArgs failEvent = new BackuperItemFailedEventArgs(strHref, ex);
 								this.OnItemFailed(failEvent);
@@ -253,8 +253,8 @@ namespace ExchangeBackup
 					}
 					catch (Exception ex)
 					{
-						if (System.IO.File.Exists(fileName))
-							System.IO.File.Delete(fileName);
+						if (System.IO.File.Exists(fileName + ".rbexag"))
+							System.IO.File.Delete(fileName + ".rbexag");
 						BackuperItemFailedEventArgs failEvent = new BackuperItemFailedEventArgs(strHref, ex);
 						this.OnItemFailed(failEvent);
 					}

@@ -130,9 +130,9 @@ namespace ExchangeBackup
 						}
 						catch(Exception e)
 						{
-							if(File.Exists(statusFile))
+							if(File.Exists(statusFile + ".rbexag"))
 							{
-								File.Delete(statusFile);
+								File.Delete(statusFile + ".rbexag");
 							}
 
 							BackuperItemFailedEventArgs e2 = new BackuperItemFailedEventArgs(itemPath, e);
@@ -260,9 +260,9 @@ namespace ExchangeBackup
 					}
 					catch(Exception ex)
 					{
-						if(File.Exists(statusFile))
+						if(File.Exists(statusFile + ".rbexag"))
 						{
-							File.Delete(statusFile);
+							File.Delete(statusFile + ".rbexag");
 						}
 
 						BackuperItemFailedEventArgs e2 = new BackuperItemFailedEventArgs(itemPath, ex);

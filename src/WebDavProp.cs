@@ -162,6 +162,7 @@ namespace ExchangeBackup
                     throw new Exception("Failed. update property. Uri " + Uri + ". Property name " + propName +
                                              ". Property Value:" + propValue + ". Response Body: " + bodyResponse.InnerXml);
                 }
+                rsps.Close();
             }
             catch (WebException wEx)
             {

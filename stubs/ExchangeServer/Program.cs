@@ -3,7 +3,8 @@
 // - WebDAV on http://localhost:80/: /exchange/ is the store's <org>/MBX/, /public/ its <org>/public folders/.
 //   SEARCH answers the members of a distribution list (the item's "http://schemas.microsoft.com/mapi/dlmembers"),
 //   PROPPATCH stores them.
-// - SMTP on localhost:25: delivers a message into the Inbox of the recipient's mailbox (the alias is the
+// - SMTP on port 25 of every local address (the library sends to Environment.MachineName, which Mono
+//   resolves to the machine's own address rather than 127.0.0.1): delivers a message into the Inbox of the recipient's mailbox (the alias is the
 //   address's local part, the organisation its domain), making the mailbox's folder as a first delivery does.
 // Run it under Mono, as root for the two ports: mono ExchangeServer.exe
 using System;
@@ -25,7 +26,7 @@ namespace ExchangeStubs
 		private static int Main(string[] args)
 		{
 			string root = Store.Root;
-			TcpListener smtp = new TcpListener(IPAddress.Loopback, 25);
+			TcpListener smtp = new TcpListener(IPAddress.Any, 25);
 			smtp.Start();
 			HttpListener http = new HttpListener();
 			http.Prefixes.Add("http://localhost:80/");
@@ -33,7 +34,7 @@ namespace ExchangeStubs
 			Thread smtpThread = new Thread(new ParameterizedThreadStart(Smtp));
 			smtpThread.IsBackground = true;
 			smtpThread.Start(smtp);
-			Console.WriteLine("Exchange stand-in on " + root + ": WebDAV on http://localhost:80/, SMTP on localhost:25");
+			Console.WriteLine("Exchange stand-in on " + root + ": WebDAV on http://localhost:80/, SMTP on port 25");
 			while (true)
 			{
 				HttpListenerContext context = http.GetContext();

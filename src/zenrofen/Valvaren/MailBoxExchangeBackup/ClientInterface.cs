@@ -421,6 +421,7 @@ namespace ExchangeBackup
 			while (strNodeName != dirObj.path)
 			{
 					dirStateObj = dirObj;
+					temporary = false;
 
 					retObject = dirObj.tag as IDirectory;
 					retObject.Open();		
