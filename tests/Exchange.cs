@@ -119,15 +119,19 @@ namespace ExchangeBackup.Tests
 			Properties(path, properties);
 		}
 
+		private static string PropertiesFile(string path)
+		{
+			return Path.Combine(Path.GetDirectoryName(path), "." + Path.GetFileName(path) + ".props");
+		}
+
 		public static void Properties(string path, string properties)
 		{
-			File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "." + Path.GetFileName(path) + ".props"), properties, new UTF8Encoding(false));
+			File.WriteAllText(PropertiesFile(path), properties, new UTF8Encoding(false));
 		}
 
 		public static string ReadProperties(string path)
 		{
-			string file = Path.Combine(Path.GetDirectoryName(path), "." + Path.GetFileName(path) + ".props");
-			return File.Exists(file) ? File.ReadAllText(file) : "";
+			return File.Exists(PropertiesFile(path)) ? File.ReadAllText(PropertiesFile(path)) : "";
 		}
 
 		public static Session Open()

@@ -171,31 +171,40 @@ namespace ADODB
 			get{return (Field)_items[index];}
 		}
 
+		/// <summary>
+		/// Gets a field by name, adding it where there is none: a value set on it is stored by Update.
+		/// </summary>
 		public Field this[string name]
 		{
 			get
 			{
-				foreach (Field field in _items)
+				Field field = Find(name);
+				if (field == null)
 				{
-					if (string.Compare(field.Name, name, true) == 0)
-					{
-						return field;
-					}
+					field = new Field(name, DBNull.Value);
+					_items.Add(field);
 				}
-				Field added = new Field(name, DBNull.Value);
-				_items.Add(added);
-				return added;
+				return field;
 			}
+		}
+
+		private Field Find(string name)
+		{
+			foreach (Field field in _items)
+			{
+				if (string.Compare(field.Name, name, true) == 0)
+				{
+					return field;
+				}
+			}
+			return null;
 		}
 
 		public void Append(string Name, DataTypeEnum Type, int DefinedSize, int Attrib, object FieldValue)
 		{
-			foreach (Field field in _items)
+			if (Find(Name) != null)
 			{
-				if (string.Compare(field.Name, Name, true) == 0)
-				{
-					throw Store.Fail("Field " + Name + " is already in the collection");
-				}
+				throw Store.Fail("Field " + Name + " is already in the collection");
 			}
 			_items.Add(new Field(Name, FieldValue));
 		}
