@@ -40,6 +40,7 @@ namespace ExchangeBackup
 			double curCount = 0;
 
 			string errContentClass = "";
+			string[] contentClasses = new string[0];
 			System.IO.DirectoryInfo di = null;
 			try
 			{
@@ -68,7 +69,7 @@ namespace ExchangeBackup
 				connection.Provider = "ExoleDb.DataSource";
 				connection.Open(backupItem.Path, backupItem.Session.User, backupItem.Session.Password, 0);
 
-				string[] contentClasses = GetFolderContentClasses(connection, backupItem.Path);
+				contentClasses = GetFolderContentClasses(connection, backupItem.Path);
 				conLength = (double)contentClasses.Length;
 				backupItem.Session.SubObjectCount = conLength;
 
@@ -167,7 +168,11 @@ namespace ExchangeBackup
 				this.SecBackup(backupItem, mode, connection, errContentClass, curConCount, conLength, di);
 				curCount = 0;
 				curConCount++;
-
+				for (int i = Array.IndexOf(contentClasses, errContentClass) + 1; i < contentClasses.Length; i++)
+				{
+					this.SecBackup(backupItem, mode, connection, contentClasses[i], curConCount, conLength, di);
+					curConCount++;
+				}
 			}
 			catch (Exception ex)
 			{

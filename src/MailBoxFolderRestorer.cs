@@ -81,14 +81,15 @@ namespace ExchangeBackup
 							recFind.MoveFirst();
 							while (!recFind.EOF)
 							{
-								recFind.Delete(ADODB.AffectEnum.adAffectCurrent);
+								recFolder.DeleteRecord(recFind.Fields[0].Value.ToString(), false);
 								recFind.MoveNext();
 							}
 						}
 					}
-					catch (Exception)
+					catch (Exception ex)
 					{
-
+						RestorerItemFailedEventArgs failEvent = new RestorerItemFailedEventArgs(this._folderPath, ex);
+						this.OnItemFailed(failEvent);
 					}
 					finally
 					{
@@ -109,7 +110,7 @@ namespace ExchangeBackup
 
 					CDO.IDataSource ds = null;
 					string uri = this._folderPath + "/" + itemName;
-					if (RestoreMode.Overwrite == mode)
+					if (RestoreMode.OnlyMissed == mode)
 					{
 						CDO.IItem item = null;
 						try

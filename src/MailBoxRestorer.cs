@@ -75,7 +75,7 @@ namespace ExchangeBackup
 			{
 				user_name = this._metadata.Href.Substring(0, this._metadata.Href.IndexOf("@"));
 				domain = this._metadata.Href.Substring(this._metadata.Href.IndexOf("@") + 1);
-				store_path = string.Format("file://backofficestorage/{0}/MBX/{1}/",domain,user_name);
+				store_path = string.Format("file://./backofficestorage/{0}/MBX/{1}/",domain,user_name);
 			}
 			else
 			{

@@ -35,6 +35,7 @@ namespace ExchangeBackup
 				   conCount = 0;
 			
 			string contentType = "";
+			string[] CatArray = new string[0];
 
 			DirectoryInfo di = null;
 			FileStream fs;
@@ -70,7 +71,7 @@ namespace ExchangeBackup
 				backUpConnection.Open(backupItem.Path, backupItem.Session.User , backupItem.Session.Password, 0);
 
 				// Get folder content classes
-				string[] CatArray = GetFolderContentClasses(backUpConnection, backupItem.Path);
+				CatArray = GetFolderContentClasses(backUpConnection, backupItem.Path);
 
 				conLength = CatArray.Length;
 				backupItem.Session.SubObjectCount = conLength;
@@ -172,6 +173,11 @@ namespace ExchangeBackup
 				SecBackup(backupItem, mode, backUpConnection, contentType, conCount, conLength, di );
 				itemCount = 0;
 				conCount++;
+				for(int i = Array.IndexOf(CatArray, contentType) + 1; i < CatArray.Length; i++)
+				{
+					SecBackup(backupItem, mode, backUpConnection, CatArray[i], conCount, conLength, di );
+					conCount++;
+				}
 			} 
 			catch(Exception e)
 			{

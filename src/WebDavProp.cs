@@ -152,15 +152,17 @@ namespace ExchangeBackup
                 stRqst = null;
                 rsps = (HttpWebResponse)request.GetResponse();
                 if (rsps == null) throw new NullReferenceException();
-                if (rsps.StatusCode > HttpStatusCode.InternalServerError)
+                if (rsps.StatusCode == (HttpStatusCode)207) // Multi-Status: a propstat per property
                 {
                     stRspns = rsps.GetResponseStream();
                     bodyResponse = new XmlDocument();
                     bodyResponse.Load(stRspns);
                     stRspns.Close();
                     rsps.Close();
-                    throw new Exception("Failed. update property. Uri " + Uri + ". Property name " + propName +
-                                             ". Property Value:" + propValue + ". Response Body: " + bodyResponse.InnerXml);
+                    foreach (XmlNode status in bodyResponse.GetElementsByTagName("status", "DAV:"))
+                        if (status.InnerText.IndexOf(" 200 ") < 0)
+                            throw new Exception("Failed. update property. Uri " + Uri + ". Property name " + propName +
+                                                     ". Property Value:" + propValue + ". Response Body: " + bodyResponse.InnerXml);
                 }
                 rsps.Close();
             }

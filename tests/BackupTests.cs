@@ -93,6 +93,22 @@ namespace ExchangeBackup.Tests
 		}
 
 		[Fact]
+		public void Backup_reports_a_mailbox_it_cannot_open_and_public_folders_it_cannot_list()
+		{
+			File.AppendAllText(Ldif, "\ndn: CN=Dave,CN=Users,DC=example,DC=com\nobjectClass: top\nobjectClass: user\nmail: dave@example.com\nhomeMDB: " + HomeMDB + "\n");
+			Session session = Open();
+
+			Assert.True(session.startBackup("MailBoxes", "", "", Backup));
+
+			Assert.True(session.hasBackupErrors);
+			Assert.Contains("dave@example.com", session.BackupErrorMessage);
+			Assert.True(File.Exists(Path.Combine(Backup, "alice", "Inbox", "Welcome.EML.item.rbexag")));
+
+			Directory.Delete(Public, true);
+			Assert.False(session.startBackup("Public Folders", "", "", Backup));
+		}
+
+		[Fact]
 		public void Backup_of_public_folders_takes_every_level()
 		{
 			Assert.True(Open().startBackup("Public Folders", "", "", Backup));

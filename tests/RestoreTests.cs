@@ -50,6 +50,19 @@ namespace ExchangeBackup.Tests
 		}
 
 		[Fact]
+		public void Restore_of_only_missed_items_keeps_the_items_that_are_there()
+		{
+			BackUpAlice();
+			File.WriteAllText(Path.Combine(Mailbox, "Inbox", "Welcome.EML"), "Subject: Changed\r\n\r\n");
+			File.Delete(Path.Combine(Mailbox, "Inbox", "Old", "2005.EML"));
+
+			new RestoreManager().Restore(Backup, Open(), RestoreMode.OnlyMissed);
+
+			Assert.Equal("Subject: Changed\r\n\r\n", File.ReadAllText(Path.Combine(Mailbox, "Inbox", "Welcome.EML")));
+			Assert.True(File.Exists(Path.Combine(Mailbox, "Inbox", "Old", "2005.EML")));
+		}
+
+		[Fact]
 		public void Restore_of_a_public_folder_on_a_thread_creates_it_again()
 		{
 			Assert.True(Open().startBackup("Public Folders", "", "", Backup));
@@ -98,6 +111,24 @@ namespace ExchangeBackup.Tests
 			Assert.Contains("\nmail: alice@example.com\n", alice);
 			Assert.True(File.Exists(Path.Combine(Mailbox, "Inbox", "Welcome.EML")));
 			Assert.True(File.Exists(Path.Combine(Mailbox, "Contacts", "Team.EML")));
+		}
+
+		[Fact]
+		public void Restore_creates_the_mailbox_of_a_user_in_another_domain()
+		{
+			string carol = Path.Combine(Store, "other.org", "MBX", "carol");
+			Folder(Path.Combine(carol, "Inbox"), "");
+			Item(Path.Combine(carol, "Inbox", "Hello.EML"), "Subject: Hello\r\n\r\n", "");
+			File.AppendAllText(Ldif, "\ndn: CN=Carol,CN=Users,DC=example,DC=com\nobjectClass: top\nobjectClass: user\nmail: carol@other.org\nhomeMDB: " + HomeMDB + "\n");
+			Assert.True(Open().startBackup("MailBoxes", "carol", "", Backup));
+			File.WriteAllText(Ldif, File.ReadAllText(Ldif).Replace("mail: carol@other.org\nhomeMDB: " + HomeMDB + "\n", ""));
+			Directory.Delete(carol, true);
+			Session session = Open();
+
+			Assert.True(session.startRestore(Backup), session.SessionError);
+
+			Assert.Contains("\nmail: carol@other.org\n", File.ReadAllText(Ldif));
+			Assert.True(File.Exists(Path.Combine(carol, "Inbox", "Hello.EML")));
 		}
 
 		[Fact]

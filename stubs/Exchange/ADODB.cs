@@ -59,13 +59,6 @@ namespace ADODB
 		adOpenSource = 0x800000
 	}
 
-	public enum AffectEnum
-	{
-		adAffectCurrent = 1,
-		adAffectGroup = 2,
-		adAffectAll = 3
-	}
-
 	public enum DataTypeEnum
 	{
 		adVariant = 12,
@@ -242,7 +235,6 @@ namespace ADODB
 	public class Recordset
 	{
 		private ArrayList _rows = new ArrayList();
-		private ArrayList _paths = new ArrayList();
 		private int _position;
 		private int _state = (int)ObjectStateEnum.adStateClosed;
 
@@ -269,7 +261,6 @@ namespace ADODB
 			string group = query.Groups["group"].Value;
 
 			_rows.Clear();
-			_paths.Clear();
 			Hashtable groups = new Hashtable();
 			foreach (string child in Store.Children(folder))
 			{
@@ -297,7 +288,6 @@ namespace ADODB
 				}
 				groups[key] = row;
 				_rows.Add(row);
-				_paths.Add(child);
 			}
 			_position = 0;
 			_state = (int)ObjectStateEnum.adStateOpen;
@@ -361,11 +351,6 @@ namespace ADODB
 				}
 				return (Fields)_rows[_position];
 			}
-		}
-
-		public void Delete(AffectEnum AffectRecords)
-		{
-			Store.Delete((string)_paths[_position]);
 		}
 
 		public void Close()

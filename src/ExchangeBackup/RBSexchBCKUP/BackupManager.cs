@@ -64,6 +64,9 @@ namespace ExchangeBackup
 			catch (Exception e)
 			{
 				// 不向上抛异常，不影响子项备份
+				// a BackupException is reported by its backuper already
+				if (!(e is BackupException))
+					OnItemFailed(new BackuperItemFailedEventArgs(backupItem.Path, e));
 			}
 			
 		}
@@ -131,6 +134,9 @@ namespace ExchangeBackup
 			catch (Exception e)
 			{
 				// 不向上抛异常
+				// a BackupException is reported by its backuper already
+				if (!(e is BackupException))
+					OnItemFailed(new BackuperItemFailedEventArgs(backupItem.Path, e));
 			}	
 		}
 

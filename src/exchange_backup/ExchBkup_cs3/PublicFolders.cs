@@ -109,6 +109,7 @@ namespace ExchangeBackup{
 			catch (Exception)
 			{
 				_items.Clear();
+				throw;
 			}
 			finally
 			{
