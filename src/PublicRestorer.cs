@@ -72,8 +72,10 @@ namespace ExchangeBackup
 							}
 						}
 					}
-					catch(Exception)
+					catch(Exception e)
 					{
+						RestorerItemFailedEventArgs e2 = new RestorerItemFailedEventArgs(target, e);
+						OnItemFailed(e2);
 					}
 					finally
 					{
