@@ -70,7 +70,7 @@ namespace ExchangeBackup
 				connection.Open(backupItem.Path, backupItem.Session.User, backupItem.Session.Password, 0);
 
 				contentClasses = GetFolderContentClasses(connection, backupItem.Path);
-				conLength = (double)contentClasses.Length;
+				conLength = contentClasses.Length;
 				backupItem.Session.SubObjectCount = conLength;
 
 				foreach (string conClass in contentClasses)
@@ -148,8 +148,8 @@ namespace ExchangeBackup
 
 							if (itemLength > 0)
 							{
-								backupItem.Session.SubObjectDoneCount = curConCount + (double)curCount / (double)itemLength;
-								backupItem.Session.ObjectDoneCount = backupItem.Session.ObjectDoneCount + 1 / (double)conLength / (double)itemLength;
+								backupItem.Session.SubObjectDoneCount = curConCount + curCount / itemLength;
+								backupItem.Session.ObjectDoneCount = backupItem.Session.ObjectDoneCount + 1 / conLength / itemLength;
 
 							}
 						}
@@ -273,8 +273,8 @@ namespace ExchangeBackup
 
 					if (itemLength > 0)
 					{
-						backupItem.Session.SubObjectDoneCount = curConCount + (double)curCount / (double)itemLength;
-						backupItem.Session.ObjectDoneCount = backupItem.Session.ObjectDoneCount + 1 / (double)conLength / (double)itemLength;
+						backupItem.Session.SubObjectDoneCount = curConCount + curCount / itemLength;
+						backupItem.Session.ObjectDoneCount = backupItem.Session.ObjectDoneCount + 1 / conLength / itemLength;
 
 					}
 				}

@@ -64,7 +64,7 @@ namespace ExchangeBackup
 			{
 				_isOpened = false;
 
-				iFolder.Open(_path, (object)null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenSource, _session.User, _session.Password);
+				iFolder.Open(_path, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenSource, _session.User, _session.Password);
 
 				FillMetadata();
 

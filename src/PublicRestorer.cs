@@ -211,29 +211,29 @@ namespace ExchangeBackup
 					switch(property.Name)
 					{
 						case "http://schemas.microsoft.com/exchange/outlookfolderclass":
-							record.Fields[property.Name].Value = (object)property.Value;
+							record.Fields[property.Name].Value = property.Value;
 							break;
 
 						case "http://schemas.microsoft.com/exchange/ntsecuritydescriptor":
-							record.Fields[property.Name].Value = (object)property.Value;
+							record.Fields[property.Name].Value = property.Value;
 							break;
 
 						case "http://schemas.microsoft.com/exchange/adminfolderdescription":
-							record.Fields[property.Name].Value = (object)property.Value;
+							record.Fields[property.Name].Value = property.Value;
 							break;
 
 						case "DAV:contentclass":
-							record.Fields["DAV:contentclass"].Value = (object)property.Value;
+							record.Fields["DAV:contentclass"].Value = property.Value;
 							break;
 
 						case "DAV:comment":
-							record.Fields["DAV:comment"].Value = (object)property.Value;
+							record.Fields["DAV:comment"].Value = property.Value;
 							break;
 
 						case "DAV:ishidden":
 							if(Convert.ToBoolean(property.Value))
 							{
-								record.Fields["DAV:ishidden"].Value = (object)true;
+								record.Fields["DAV:ishidden"].Value = true;
 							}
 							break;
 					}
@@ -283,29 +283,29 @@ namespace ExchangeBackup
 					switch(property.Name)
 					{
 						case "http://schemas.microsoft.com/exchange/outlookfolderclass":
-							record.Fields[property.Name].Value = (object)property.Value;
+							record.Fields[property.Name].Value = property.Value;
 							break;
 
 						case "http://schemas.microsoft.com/exchange/ntsecuritydescriptor":
-							record.Fields[property.Name].Value = (object)property.Value;
+							record.Fields[property.Name].Value = property.Value;
 							break;
 
 						case "http://schemas.microsoft.com/exchange/adminfolderdescription":
-							record.Fields[property.Name].Value = (object)property.Value;
+							record.Fields[property.Name].Value = property.Value;
 							break;
 
 						case "DAV:contentclass":
-							record.Fields["DAV:contentclass"].Value = (object)property.Value;
+							record.Fields["DAV:contentclass"].Value = property.Value;
 							break;
 
 						case "DAV:comment":
-							record.Fields["DAV:comment"].Value = (object)property.Value;
+							record.Fields["DAV:comment"].Value = property.Value;
 							break;
 
 						case "DAV:ishidden":
 							if(Convert.ToBoolean(property.Value))
 							{
-								record.Fields["DAV:ishidden"].Value = (object)true;
+								record.Fields["DAV:ishidden"].Value = true;
 							}
 							break;
 					}
