@@ -127,8 +127,7 @@ namespace ExchangeBackup
 				}
 				else
 				{
-					string[] arrTmp = {"No Objects Found"};
-					stringArrBoxList = arrTmp;
+					stringArrBoxList = new string[] {"No Objects Found"};
 				}
 
 			}
@@ -165,8 +164,7 @@ namespace ExchangeBackup
 					}
 					else
 					{
-						string[] arrTmp = {"No Objects Found"};
-						stringArrBoxList = arrTmp;
+						stringArrBoxList = new string[] {"No Objects Found"};
 					}
 					
 					
@@ -181,8 +179,7 @@ namespace ExchangeBackup
 					}
 					else
 					{
-						string[] arrTmp = {"No Objects Found"};
-						stringArrBoxList = arrTmp;
+						stringArrBoxList = new string[] {"No Objects Found"};
 					}
 					
 				}

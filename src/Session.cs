@@ -445,9 +445,7 @@ namespace ExchangeBackup
 			catch(Exception e)
 			{
 				_SessError = e.Message;
-				string[] sa = new string[1];
-				sa[0] = "Error in Opening Object";
-				return sa;
+				return new string[] {"Error in Opening Object"};
 			} 
 		}
 
@@ -471,9 +469,7 @@ namespace ExchangeBackup
 			catch(Exception e)
 			{
 				_SessError = e.Message;
-				string[] sa = new string[1];
-				sa[0] = "Error in Opening Object";
-				retstr = sa;
+				retstr = new string[] {"Error in Opening Object"};
 			}
 			retNodeList = retstr;
 		}
