@@ -57,7 +57,7 @@ namespace ExchangeBackup
 					dir.Create();
 				}
 				if (
-				   !File.Exists( dir.FullName + Configuration.MetaDataFileName ) ||
+				   !File.Exists( dir.FullName + Configuration.MetaDataFileName + ".rbexag" ) ||
 				   mode == BackupMode.Overwrite
 				   )
 				{

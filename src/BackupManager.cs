@@ -252,6 +252,8 @@ namespace ExchangeBackup
 				// Item
 				ADODB.Stream itemStream = item.GetStream();
 				byte[] buffer = (byte[]) itemStream.Read(itemStream.Size);
+				itemStream.Close();
+				System.Runtime.InteropServices.Marshal.ReleaseComObject(itemStream);
 
 				Crc32 crc32 = new Crc32();
 
@@ -323,20 +325,27 @@ namespace ExchangeBackup
 			Query += " FROM \"" + item.ParentURL + "\"";
 			string displayName = item.DisplayName == null ? null : item.DisplayName.Replace("'", "''");
 			Query += " WHERE \"DAV:displayname\"='" + displayName + "'";
-			rec.Open(Query, item.DataSource.ActiveConnection, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
-			rec.MoveFirst();
-			if (!rec.EOF)
+			try
 			{
-				foreach (ADODB.Field itemField in rec.Fields)
+				rec.Open(Query, item.DataSource.ActiveConnection, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+				if (!rec.EOF)
 				{
-					if (DBNull.Value != itemField.Value)
+					rec.MoveFirst();
+					foreach (ADODB.Field itemField in rec.Fields)
 					{
-						itemProps.Add(new MetadataProperty(itemField.Name, itemField.Value));
+						if (DBNull.Value != itemField.Value)
+						{
+							itemProps.Add(new MetadataProperty(itemField.Name, itemField.Value));
+						}
 					}
 				}
 			}
-			rec.Close();
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(rec);
+			finally
+			{
+				if (Convert.ToInt32(ObjectStateEnum.adStateOpen) == rec.State)
+					rec.Close();
+				System.Runtime.InteropServices.Marshal.ReleaseComObject(rec);
+			}
 			return itemProps;
 		}
 

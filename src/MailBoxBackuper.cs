@@ -77,7 +77,7 @@ namespace ExchangeBackup
 					localStore.Create();
 				}
 				
-				if (File.Exists(localStore.FullName + Configuration.MetaDataFileName) == false || mode == BackupMode.Overwrite)
+				if (File.Exists(localStore.FullName + Configuration.MetaDataFileName + ".rbexag") == false || mode == BackupMode.Overwrite)
 				{
 					using (System.IO.Stream stream = File.Create(localStore.FullName + Configuration.MetaDataFileName + ".rbexag"))
 					{

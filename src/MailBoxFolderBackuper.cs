@@ -58,7 +58,7 @@ namespace ExchangeBackup
 					}
 				}
 
-				if (!System.IO.File.Exists(di.FullName + Configuration.MetaDataFileName) || mode == BackupMode.Overwrite)
+				if (!System.IO.File.Exists(di.FullName + Configuration.MetaDataFileName + ".rbexag") || mode == BackupMode.Overwrite)
 				{
 					using (System.IO.Stream stream = System.IO.File.Create(di.FullName + Configuration.MetaDataFileName + ".rbexag"))
 					{
@@ -83,6 +83,7 @@ namespace ExchangeBackup
 					{
 						rs.Close();
 						this.SecBackup(backupItem, mode, connection, errContentClass, curConCount, conLength, di);
+						curConCount++;
 					}
 					else
 					{
@@ -105,17 +106,17 @@ namespace ExchangeBackup
 							CDO.IItem item = null;
 							try
 							{
-								if (mode == BackupMode.Overwrite || !System.IO.File.Exists(fileName))
+								if (fileName.Length > 248)
+								{
+									fileName = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
+									backupItem.Session.LongItemCount ++;
+								}
+								if (mode == BackupMode.Overwrite || !System.IO.File.Exists(fileName + ".rbexag"))
 								{
 									item=new CDO.ItemClass();
 									item.DataSource.Open(strHref, connection, ConnectModeEnum.adModeRead,
 										RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenSource, null, null);
 
-									if (fileName.Length > 248)
-									{
-										fileName = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
-										backupItem.Session.LongItemCount ++;
-									}
 									FileStream file = System.IO.File.Create(fileName + ".rbexag");
 									try
 									{
@@ -231,16 +232,16 @@ namespace ExchangeBackup
 					CDO.IItem item = null;
 					try
 					{
-						if (mode == BackupMode.Overwrite || !System.IO.File.Exists(fileName))
+						if (fileName.Length > 248)
+						{
+							fileName = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
+							backupItem.Session.LongItemCount ++;
+						}
+						if (mode == BackupMode.Overwrite || !System.IO.File.Exists(fileName + ".rbexag"))
 						{
 						item=new CDO.ItemClass();
 							item.DataSource.Open(strHref, connection, ConnectModeEnum.adModeRead,
 								RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenSource, null, null);
-							if (fileName.Length > 248)
-							{
-								fileName = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
-								backupItem.Session.LongItemCount ++;
-							}
 
 							FileStream file = System.IO.File.Create(fileName + ".rbexag");
 							try
@@ -306,18 +307,25 @@ namespace ExchangeBackup
 			ArrayList al = new ArrayList();
 
 			Recordset rs = new RecordsetClass();
-			rs.Open(sqlText, connection, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockUnspecified, 0);
-			if (!rs.EOF)
+			try
 			{
-				rs.MoveFirst();
-				while (!rs.EOF)
+				rs.Open(sqlText, connection, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockUnspecified, 0);
+				if (!rs.EOF)
 				{
-					al.Add(rs.Fields[1].Value.ToString());
-					rs.MoveNext();
+					rs.MoveFirst();
+					while (!rs.EOF)
+					{
+						al.Add(rs.Fields[1].Value.ToString());
+						rs.MoveNext();
+					}
 				}
 			}
-			rs.Close();
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
+			finally
+			{
+				if (System.Convert.ToInt32(ObjectStateEnum.adStateOpen) == rs.State)
+					rs.Close();
+				System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
+			}
 
 			return (string[])al.ToArray(typeof(string));
 		}

@@ -59,7 +59,7 @@ namespace ExchangeBackup
 				}
 
 				// Serialize metadata
-				if(!File.Exists(di.FullName + Configuration.MetaDataFileName) || mode == BackupMode.Overwrite)
+				if(!File.Exists(di.FullName + Configuration.MetaDataFileName + ".rbexag") || mode == BackupMode.Overwrite)
 				{
 					using(System.IO.Stream fs2 = File.Create(di.FullName + Configuration.MetaDataFileName + ".rbexag"))
 					{
@@ -87,6 +87,7 @@ namespace ExchangeBackup
 					{
 						recordSet.Close();
 						SecBackup(backupItem, mode, backUpConnection, contentType, conCount, conLength, di );
+						conCount++;
 						continue;
 					}
 
@@ -110,18 +111,17 @@ namespace ExchangeBackup
 						IItem item = null;
 						try
 						{
-							if(mode == BackupMode.Overwrite || !File.Exists(statusFile))
+							if(statusFile.Length > 248)
+							{
+								statusFile = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
+								backupItem.Session.LongItemCount++;
+							}
+							if(mode == BackupMode.Overwrite || !File.Exists(statusFile + ".rbexag"))
 							{
 						
 								item = new CDO.ItemClass();
 								item.DataSource.Open(itemPath, backUpConnection, ConnectModeEnum.adModeRead , RecordCreateOptionsEnum.adFailIfNotExists ,RecordOpenOptionsEnum.adOpenSource , null, null);
 								
-								if(statusFile.Length > 248)
-								{
-									statusFile = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
-									backupItem.Session.LongItemCount++;
-								}
-
 								using(fs = File.Create(statusFile + ".rbexag"))
 								{
 									BackupManager.BackupItem(item, cat, itemcat, recordSet.Fields, fs, backupItem.Session);
@@ -245,18 +245,17 @@ namespace ExchangeBackup
 					IItem item = null;
 					try
 					{
-						if(mode == BackupMode.Overwrite || !File.Exists(statusFile))
+						if(statusFile.Length > 248)
+						{
+							statusFile = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
+							backupItem.Session.LongItemCount++;
+						}
+						if(mode == BackupMode.Overwrite || !File.Exists(statusFile + ".rbexag"))
 						{
 						
 							item =  new CDO.ItemClass();
 							item.DataSource.Open(itemPath, connection , ConnectModeEnum.adModeRead , RecordCreateOptionsEnum.adFailIfNotExists ,RecordOpenOptionsEnum.adOpenSource , null, null);
 						
-							if(statusFile.Length > 248)
-							{
-								statusFile = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
-								backupItem.Session.LongItemCount++;
-							}
-
 							using(fs = File.Create(statusFile + ".rbexag"))
 							{
 								BackupManager.BackupItem(item, contentClass, itemcat, recordSet.Fields, fs, backupItem.Session);
@@ -319,22 +318,30 @@ namespace ExchangeBackup
 			ArrayList contentArrList =  new ArrayList();
 
 			RecordsetClass recordSet = new RecordsetClass();
-			recordSet.Open(strCmd, connection , CursorTypeEnum.adOpenForwardOnly , LockTypeEnum.adLockUnspecified, 0);
-
-			if(recordSet.EOF != true)
+			try
 			{
-				recordSet.MoveFirst();
-				while(recordSet.EOF != true)
+				recordSet.Open(strCmd, connection , CursorTypeEnum.adOpenForwardOnly , LockTypeEnum.adLockUnspecified, 0);
+
+				if(recordSet.EOF != true)
 				{
-					string category = recordSet.Fields[1].Value.ToString();
-					contentArrList.Add(category) ;
+					recordSet.MoveFirst();
+					while(recordSet.EOF != true)
+					{
+						string category = recordSet.Fields[1].Value.ToString();
+						contentArrList.Add(category) ;
 					
-					recordSet.MoveNext();
+						recordSet.MoveNext();
+					}
 				}
 			}
-
-			recordSet.Close();
-			Marshal.ReleaseComObject(recordSet);
+			finally
+			{
+				if (recordSet.State == Convert.ToInt32(ObjectStateEnum.adStateOpen) )
+				{
+					recordSet.Close();
+				}
+				Marshal.ReleaseComObject(recordSet);
+			}
 
 
 			string[] cats = (string[])contentArrList.ToArray(typeof(string)) ;

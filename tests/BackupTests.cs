@@ -109,6 +109,54 @@ namespace ExchangeBackup.Tests
 		}
 
 		[Fact]
+		public void Backup_progress_counts_a_content_class_with_no_items_to_take()
+		{
+			string occurrence = "DAV:contentclass\tstring\turn:content-classes:appointment\nurn:schemas:calendar:instancetype\tint\t2\n";
+			File.Delete(Path.Combine(Mailbox, "Calendar", "Planning.EML"));
+			Item(Path.Combine(Mailbox, "Calendar", "Status.EML"), "Subject: Status\r\n\r\n", "");
+			Item(Path.Combine(Public, "Announcements", "Archive", "1999.EML"), "BEGIN:VCALENDAR", occurrence);
+			Session session = Open();
+
+			Assert.True(session.startBackup("MailBoxes", "alice\\Calendar", "", Backup));
+			Assert.Equal(2, session.SubObjectDoneCount);
+			Assert.True(session.startBackup("Public Folders", "Announcements\\Archive", "", Backup));
+			Assert.Equal(2, session.SubObjectDoneCount);
+		}
+
+		[Fact]
+		public void Backup_in_append_mode_takes_only_what_is_missing()
+		{
+			string longName = new string('L', 230) + ".EML";
+			Item(Path.Combine(Mailbox, "Inbox", longName), "Subject: Long\r\n\r\n", "");
+			Item(Path.Combine(Public, "Announcements", longName), "Subject: Long\r\n\r\n", "");
+			Session session = Open();
+			IDirectory alice = new MailBox("alice@example.com", session, null);
+			IDirectory announcements = null, lists = null;
+			foreach (IDirectory folder in session.PublicFolders) announcements = folder;
+			foreach (IDirectory list in session.GetAdressLists()) lists = list;
+			BackupManager manager = new BackupManager();
+			System.Action backUp = () =>
+			{
+				manager.ExBackup(Path.Combine(Backup, "alice"), alice, BackupMode.Append);
+				manager.ExBackup(Path.Combine(Backup, "public"), announcements, BackupMode.Append);
+				manager.ExBackup(Path.Combine(Backup, "lists"), lists, BackupMode.Append);
+			};
+			backUp();
+			string[] kept = {
+				Path.Combine(Backup, "alice", "directory.metadata.rbexag"), Path.Combine(Backup, "alice", "Inbox", "directory.metadata.rbexag"),
+				Path.Combine(Backup, "alice", "Inbox", "Welcome.EML.item.rbexag"), Path.Combine(Backup, "alice", "Inbox", "longitem0.EML.item.rbexag"),
+				Path.Combine(Backup, "public", "directory.metadata.rbexag"), Path.Combine(Backup, "public", "longitem0.EML.item.rbexag"),
+				Path.Combine(Backup, "lists", "directory.metadata.rbexag") };
+			foreach (string file in kept) File.WriteAllText(file, "kept");
+			Item(Path.Combine(Mailbox, "Inbox", "New.EML"), "Subject: New\r\n\r\n", "");
+
+			backUp();
+
+			foreach (string file in kept) Assert.Equal("kept", File.ReadAllText(file));
+			Assert.True(File.Exists(Path.Combine(Backup, "alice", "Inbox", "New.EML.item.rbexag")));
+		}
+
+		[Fact]
 		public void Backup_of_public_folders_takes_every_level()
 		{
 			Assert.True(Open().startBackup("Public Folders", "", "", Backup));
