@@ -54,6 +54,7 @@ namespace ExchangeBackup
 				}
 				DE.CommitChanges();
 				DE.Close();
+				eParentAL.Close();
 			}
 			catch (Exception e)
 			{

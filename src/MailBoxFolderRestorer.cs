@@ -66,6 +66,7 @@ namespace ExchangeBackup
 				if (RestoreMode.Overwrite == mode)
 				{
 					ADODB.Recordset recFind = new RecordsetClass();
+					ADODB.Record recFolder = new RecordClass();
 					try
 					{
 						string szQuery = "";
@@ -74,7 +75,6 @@ namespace ExchangeBackup
 						szQuery += " WHERE \"DAV:ishidden\" = False";
 						recFind.Open(szQuery, connection, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockUnspecified, 0);
 
-						ADODB.Record recFolder = new RecordClass();
 						recFolder.Open(this._folderPath, connection, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenSource, null, null);
 						if (!recFind.EOF)
 						{
@@ -94,6 +94,9 @@ namespace ExchangeBackup
 					finally
 					{
 						System.Runtime.InteropServices.Marshal.ReleaseComObject(recFind);
+						if (System.Convert.ToInt32(ObjectStateEnum.adStateOpen) == System.Convert.ToInt32(recFolder.State))
+							recFolder.Close();
+						System.Runtime.InteropServices.Marshal.ReleaseComObject(recFolder);
 					}
 				}
 				#endregion
@@ -109,7 +112,7 @@ namespace ExchangeBackup
 						continue;
 
 					CDO.IDataSource ds = null;
-					string uri = this._folderPath + "/" + itemName;
+					string uri = this._folderPath + itemName;
 					if (RestoreMode.OnlyMissed == mode)
 					{
 						CDO.IItem item = null;

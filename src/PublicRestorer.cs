@@ -35,7 +35,7 @@ namespace ExchangeBackup
 
 		public void Restore(RestoreMode mode)
 		{
-			string target = _session.PublicStorePath + "/" + _metadata.Href + "/";
+			string target = _session.PublicStorePath + _metadata.Href;
 
 			ConnectionClass connection = new ConnectionClass();
 
@@ -51,6 +51,7 @@ namespace ExchangeBackup
 					UpdateDirectory();
 
 					RecordsetClass recordSet = new RecordsetClass();
+					RecordClass record = new RecordClass();
 					try
 					{
 						string getCmd = "";
@@ -58,7 +59,6 @@ namespace ExchangeBackup
 						getCmd += " FROM \"" + target + "\"";
 
 						recordSet.Open(getCmd, connection, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockUnspecified, 0);
-						RecordClass record = new RecordClass();
 						record.Open(target, connection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
 
 						if (!recordSet.EOF)
@@ -80,6 +80,11 @@ namespace ExchangeBackup
 					finally
 					{
 						Marshal.ReleaseComObject(recordSet);
+						if(Convert.ToInt32(ObjectStateEnum.adStateOpen) == Convert.ToInt32(record.State))
+						{
+							record.Close();
+						}
+						Marshal.ReleaseComObject(record);
 					}
 				}
 
@@ -98,7 +103,7 @@ namespace ExchangeBackup
 					}
 
 					CDO.IDataSource item = null;
-					string itemUri = target + "/" + itemName;
+					string itemUri = target + itemName;
 
 					if(mode == RestoreMode.OnlyMissed)
 					{
@@ -187,6 +192,10 @@ namespace ExchangeBackup
 				_session.SessionError = ce.ToString();
                 return false;
             }
+			finally
+			{
+				Marshal.ReleaseComObject(folder);
+			}
             return true;
 		}
 
