@@ -51,14 +51,21 @@ namespace ExchangeBackup
 		{
 			_items = new ArrayList();
 			DirectoryEntry ad = new DirectoryEntry(_path, _session.User, _session.Password, AuthenticationTypes.Secure);
-			foreach (DirectoryEntry d in ad.Children)
+			try
 			{
-				if ("addressBookContainer" == d.SchemaClassName)
+				foreach (DirectoryEntry d in ad.Children)
 				{
-					_items.Add(new AddressList(d.Path, _session, _parent));
+					if ("addressBookContainer" == d.SchemaClassName)
+					{
+						_items.Add(new AddressList(d.Path, _session, _parent));
+					}
+					d.Close();
 				}
 			}
-			ad.Close();
+			finally
+			{
+				ad.Close();
+			}
 		}
 
 	}

@@ -185,6 +185,7 @@ namespace ExchangeBackup
 			dirSearch.Filter = String.Format("(&(objectClass=user)(mail={0}))", _email);
 			
 			SearchResult res = dirSearch.FindOne();
+			dirSearch.Dispose();
 			ArrayList metadataProps = new ArrayList();
 			if (res != null)
 			{

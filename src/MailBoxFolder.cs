@@ -205,8 +205,6 @@ namespace ExchangeBackup
 						break;
 				}
 
-				isPropFound = true;
-
 				if (isPropFound) metadataProps.Add(new MetadataProperty(mailBoxProp.Name, mailBoxProp.Value.ToString()));
 			}
 

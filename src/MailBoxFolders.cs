@@ -36,15 +36,22 @@ namespace ExchangeBackup
 				string urlitem = this._path + path;
 				CDO.IItem item = new CDO.ItemClass();
 				CDO.IDataSource ds = (CDO.IDataSource)item;
-				ds.Open(urlitem, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists,
-					ADODB.RecordOpenOptionsEnum.adOpenSource, this._session.User, this._session.Password);
-				if (item.IsCollection)
+				try
 				{
-					return new PublicFolder(urlitem, this._session, this._parent);
+					ds.Open(urlitem, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists,
+						ADODB.RecordOpenOptionsEnum.adOpenSource, this._session.User, this._session.Password);
+					if (item.IsCollection)
+					{
+						return new MailBoxFolder(urlitem, this._session, this._parent);
+					}
+					else
+					{
+						throw new System.InvalidCastException(urlitem + " is not a folder");
+					}
 				}
-				else
+				finally
 				{
-					throw new System.InvalidCastException(urlitem + " is not a folder");
+					System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
 				}
 			}
 		}

@@ -79,10 +79,18 @@ namespace ExchangeBackup
 			System.DirectoryServices.SearchResultCollection results = dirSearch.FindAll();
 			string  strOUPath;
       
-			foreach(System.DirectoryServices.SearchResult result in results)
+			try
 			{
-				strOUPath = GetProperty(result, "mail");
-				_items.Add(new MailBox(strOUPath, _session, null));
+				foreach(System.DirectoryServices.SearchResult result in results)
+				{
+					strOUPath = GetProperty(result, "mail");
+					_items.Add(new MailBox(strOUPath, _session, null));
+				}
+			}
+			finally
+			{
+				results.Dispose();
+				dirSearch.Dispose();
 			}
 		}
 

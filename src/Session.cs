@@ -119,14 +119,17 @@ namespace ExchangeBackup
 
 			try
 			{
-				DirectoryEntry adObj = new DirectoryEntry("LDAP://" + _domain, _user, _password);
-				DirectorySearcher adsrc = new DirectorySearcher(adObj, "(&(objectClass=user)(homeMDB=*))");
-				SearchResult sr = adsrc.FindOne();
-				_homemdb = sr.Properties["homemdb"][0].ToString();
+				using (DirectoryEntry adObj = new DirectoryEntry("LDAP://" + _domain, _user, _password))
+				using (DirectorySearcher adsrc = new DirectorySearcher(adObj, "(&(objectClass=user)(homeMDB=*))"))
+				{
+					SearchResult sr = adsrc.FindOne();
+					_homemdb = sr.Properties["homemdb"][0].ToString();
+				}
 			}
 			catch (Exception e)
 			{
 				_SessError = "Failed to connect to Exchange Server, " + e.Message;
+				throw new LogonException("Failed to connect to Exchange Server", e);
 			}
 
 			_storePath = @"file://./backofficestorage/" + _domain.ToLower() + "/";
@@ -134,6 +137,7 @@ namespace ExchangeBackup
 			_addressListStorePath = string.Format(@"LDAP://CN={0},CN={1},CN={2},{3}","microsoft exchange","services","configuration",temptext);
 			_SessError = _addressListStorePath;
 			DirectoryEntry adslEntry = new DirectoryEntry(_addressListStorePath,_user, _password, AuthenticationTypes.Secure );
+			DirectoryEntry parentEntry = adslEntry;
 			bool succ = false;
 			foreach( DirectoryEntry temp in adslEntry.Children)
 			{
@@ -142,7 +146,10 @@ namespace ExchangeBackup
 					adslEntry = temp;
 					break;
 				}
+				temp.Close();
 			}
+			if(parentEntry != adslEntry) parentEntry.Close();
+			parentEntry = adslEntry;
 			foreach(DirectoryEntry temp in adslEntry.Children)
 			{
 				if(temp.Name == "CN=Address Lists Container")
@@ -151,11 +158,14 @@ namespace ExchangeBackup
 					succ = true;
 					break;
 				}
+				temp.Close();
 			}
+			if(parentEntry != adslEntry) parentEntry.Close();
 			if(succ)
 			{
 				_addressListStorePath = adslEntry.Path;
 			}
+			adslEntry.Close();
 			_isOpened = true;
 		}
 
@@ -615,7 +625,7 @@ namespace ExchangeBackup
 
 		public void cancelBackup()
 		{
-			if(backupThread.IsAlive) 
+			if(backupThread != null && backupThread.IsAlive) 
 			{
 				backupThread.Abort();
 				backupThread.Join();
@@ -624,7 +634,7 @@ namespace ExchangeBackup
 
 		public void cancelRestore()
 		{
-			if(restoreThread.IsAlive) 
+			if(restoreThread != null && restoreThread.IsAlive) 
 			{
 				restoreThread.Abort();
 				restoreThread.Join();

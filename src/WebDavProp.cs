@@ -26,7 +26,7 @@ namespace ExchangeBackup
         {
             byte[] arr = null;
             HttpWebRequest request = null;
-            Stream stRqst, stRspns; HttpWebResponse rsps;
+            Stream stRqst, stRspns; HttpWebResponse rsps = null;
             string Uri = UriPath;
             if (Uri.IndexOf("/MBX/") > 0)
             {
@@ -107,6 +107,7 @@ namespace ExchangeBackup
                 }
                 catch (Exception ex)
                 {
+                    if (rsps != null) rsps.Close();
                     throw new Exception("Failed to get XML response. Uri " + Uri + ". Request method " + request.Method, ex);
                 }
             return propValue;

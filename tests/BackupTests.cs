@@ -16,6 +16,7 @@ namespace ExchangeBackup.Tests
 
 			Assert.Equal("MailBox", FolderMetadata(Path.Combine(Backup, "alice")).ContentType);
 			Assert.Equal("/alice/Inbox/", FolderMetadata(Path.Combine(Backup, "alice", "Inbox")).Href);
+			Assert.Null(FolderMetadata(Path.Combine(Backup, "alice", "Inbox")).GetProperty("DAV:displayname"));
 			Assert.Equal("/alice/Inbox/Old/", FolderMetadata(Path.Combine(Backup, "alice", "Inbox", "Old")).Href);
 			using (ZipFile zip = new ZipFile(Path.Combine(Backup, "alice", "Inbox", "Welcome.EML.item.rbexag")))
 			{
@@ -82,6 +83,7 @@ namespace ExchangeBackup.Tests
 		public void Backup_reports_a_failed_item_and_goes_on_with_the_others()
 		{
 			Item(Path.Combine(Mailbox, "Contacts", "Broken.EML"), "", Group + "http://schemas.microsoft.com/mapi/dlmembers\tstring\t<v>unclosed\n");
+			Item(Path.Combine(Mailbox, "Contacts", "Bad.EML"), "", Group + "http://schemas.microsoft.com/mapi/dlmembers\tstring\t<v>unclosed\n");
 			Session session = Open();
 
 			session.startBackup("MailBoxes", "alice", "", Backup);
@@ -189,6 +191,7 @@ namespace ExchangeBackup.Tests
 				File.WriteAllText(Path.Combine(Mailbox, "Inbox", "Item" + i + ".EML"), "Subject: " + i + "\r\n\r\n");
 			}
 			Session session = Open();
+			session.cancelBackup();
 
 			session.initiateBackup("MailBoxes", "alice\\Inbox", "", Backup);
 			WaitWhile(() => !File.Exists(Path.Combine(Backup, "Item0.EML.item.rbexag")));

@@ -157,6 +157,7 @@ namespace ExchangeBackup.Tests
 			BackUpAlice();
 			RemoveMailbox();
 			Session session = Open();
+			session.cancelRestore();
 			Stopwatch watch = Stopwatch.StartNew();
 
 			session.initiateRestore(Backup);

@@ -27,6 +27,8 @@ namespace ExchangeBackup.Tests
 			Assert.Equal("user", Assert.Throws<ArgumentNullException>(() => session.Open("example.com", "example.com", null, "secret")).ParamName);
 			Assert.Equal("password", Assert.Throws<ArgumentNullException>(() => session.Open("example.com", "example.com", "administrator", null)).ParamName);
 			Assert.Throws<LogonException>(() => session.Open("nowhere.org", "example.com", "administrator", "secret"));
+			System.IO.File.WriteAllText(Ldif, System.IO.File.ReadAllText(Ldif).Replace("\nhomeMDB: ", "\ndescription: "));
+			Assert.Throws<LogonException>(() => session.Open("example.com", "example.com", "administrator", "secret"));
 			Assert.False(session.IsOpened);
 		}
 
@@ -42,6 +44,9 @@ namespace ExchangeBackup.Tests
 			Assert.Equal(new string[] { "Old" }, session.GetNodes("MailBoxes", "alice/Inbox"));
 			Assert.Equal(new string[] { "Archive" }, session.GetNodes("Public Folders", "Announcements"));
 			Assert.Equal(new string[] { "All Users" }, session.GetNodes("Address Lists", "All Address Lists"));
+			IDirectory alice = new MailBox("alice@example.com", session, null);
+			alice.Open();
+			Assert.IsType<MailBoxFolder>(alice.GetDirectories()["/Inbox/"]);
 		}
 
 		[Fact]

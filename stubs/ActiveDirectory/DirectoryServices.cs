@@ -12,7 +12,7 @@ namespace System.DirectoryServices
 		Secure = 1
 	}
 
-	public class DirectoryEntry
+	public class DirectoryEntry : IDisposable
 	{
 		private string _path;
 		private string _prefix;
@@ -156,6 +156,10 @@ namespace System.DirectoryServices
 		{
 		}
 
+		public void Dispose()
+		{
+		}
+
 		public static bool Exists(string path)
 		{
 			DirectoryEntry entry = new DirectoryEntry(path, null, null);
@@ -266,7 +270,7 @@ namespace System.DirectoryServices
 		}
 	}
 
-	public class DirectorySearcher
+	public class DirectorySearcher : IDisposable
 	{
 		private DirectoryEntry _searchRoot;
 		private string _filter = "(objectClass=*)";
@@ -291,6 +295,10 @@ namespace System.DirectoryServices
 		{
 			get{return _filter;}
 			set{_filter = value;}
+		}
+
+		public void Dispose()
+		{
 		}
 
 		public SearchResult FindOne()
@@ -361,8 +369,12 @@ namespace System.DirectoryServices
 		}
 	}
 
-	public class SearchResultCollection : ReadOnlyCollectionBase
+	public class SearchResultCollection : ReadOnlyCollectionBase, IDisposable
 	{
+		public void Dispose()
+		{
+		}
+
 		internal void Add(SearchResult result)
 		{
 			InnerList.Add(result);
