@@ -113,10 +113,9 @@ namespace ExchangeBackup.Tests
 		[Fact]
 		public void Backup_progress_counts_a_content_class_with_no_items_to_take()
 		{
-			string occurrence = "DAV:contentclass\tstring\turn:content-classes:appointment\nurn:schemas:calendar:instancetype\tint\t2\n";
 			File.Delete(Path.Combine(Mailbox, "Calendar", "Planning.EML"));
 			Item(Path.Combine(Mailbox, "Calendar", "Status.EML"), "Subject: Status\r\n\r\n", "");
-			Item(Path.Combine(Public, "Announcements", "Archive", "1999.EML"), "BEGIN:VCALENDAR", occurrence);
+			Item(Path.Combine(Public, "Announcements", "Archive", "1999.EML"), "BEGIN:VCALENDAR", Occurrence);
 			Session session = Open();
 
 			Assert.True(session.startBackup("MailBoxes", "alice\\Calendar", "", Backup));

@@ -56,6 +56,7 @@ namespace ExchangeBackup.Tests
 		public const string HomeMDB = "CN=Mailbox Store (EXCH01),CN=First Storage Group,CN=InformationStore,CN=EXCH01,CN=Servers," + Organisation;
 		public const string Lists = "CN=Address Lists Container," + Organisation;
 		public const string Group = "DAV:contentclass\tstring\turn:content-classes:group\n";
+		public const string Occurrence = "DAV:contentclass\tstring\turn:content-classes:appointment\nurn:schemas:calendar:instancetype\tint\t2\n";
 
 		public Exchange()
 		{
@@ -83,7 +84,7 @@ namespace ExchangeBackup.Tests
 			Item(Path.Combine(Mailbox, "Contacts", "Team.EML"), "Subject: Team\r\n\r\n", Group + "http://schemas.microsoft.com/mapi/dlmembers\tstring\t<v>Ym9i</v>\n");
 			Folder(Path.Combine(Mailbox, "Calendar"), "");
 			Item(Path.Combine(Mailbox, "Calendar", "Planning.EML"), "BEGIN:VCALENDAR", "DAV:contentclass\tstring\turn:content-classes:appointment\nurn:schemas:calendar:instancetype\tint\t0\n");
-			Item(Path.Combine(Mailbox, "Calendar", "Occurrence.EML"), "BEGIN:VCALENDAR", "DAV:contentclass\tstring\turn:content-classes:appointment\nurn:schemas:calendar:instancetype\tint\t2\n");
+			Item(Path.Combine(Mailbox, "Calendar", "Occurrence.EML"), "BEGIN:VCALENDAR", Occurrence);
 			Folder(Path.Combine(Mailbox, "Tasks"), "");
 			Item(Path.Combine(Mailbox, "Tasks", "Report.EML"), "Subject: Report\r\n\r\n", "DAV:contentclass\tstring\turn:content-classes:task\nhttp://schemas.microsoft.com/mapi/id/{00062003-0000-0000-C000-000000000046}/0x8101\tint\t1\nurn:schemas:contacts:nickname\tstring\tnot a task's\n");
 			Folder(Path.Combine(Public, "Announcements"), "DAV:comment\tstring\tCompany news\n");
